@@ -26,6 +26,10 @@ namespace avvia {
 			// Chiudo tutte le istanze di node che potrebbero essere in esecuzione
 			ChiudiServer();
 
+			// Avvio server e app
+			AvviaServer();
+			AvviaApp();
+
 			// Apertura visual studio code
 			ApriCode();
 		}
@@ -41,7 +45,7 @@ namespace avvia {
 				outputFile.Write("export const environment = {\n\tproduction: false,\n" + _env + "\n};");
 			}
 
-			Console.WriteLine("- File environment Server scritto\n");
+			Console.WriteLine("- File environment Angular scritto\n");
 		}
 
 		private static void ChiudiServer() {
@@ -50,7 +54,7 @@ namespace avvia {
 				Arguments = "/C taskkill /F /IM node.exe"
 			};
 
-			Process.Start(stop);
+			Process.Start(stop).WaitForExit();
 		}
 
 		private static void InstallaNpm() {
