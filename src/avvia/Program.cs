@@ -58,7 +58,7 @@ namespace avvia {
 		}
 
 		private static void InstallaNpm() {
-			if (System.IO.Directory.Exists(DEBUG + "./node_modules")) {
+			if (Directory.Exists(DEBUG + "./node_modules")) {
 				Console.WriteLine("- Pacchetti Npm già installati\n");
 
 				return;
@@ -87,7 +87,7 @@ namespace avvia {
 
 		private static void AvviaServer() {
 			string arg = "/K cd " + DEBUG + ".server && ";
-			if (!System.IO.Directory.Exists(DEBUG + ".server/node_modules")) {
+			if (!Directory.Exists(DEBUG + ".server/node_modules")) {
 				arg += "npm i &&";
 			}
 
